@@ -361,11 +361,12 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Recalculates which desktop-backed Fensters should display which discovered items.
+    /// Recalculates which discovered items each Fenster's rule matches: desktop groups display them,
+    /// folder mirrors keep them for Move Matches.
     /// </summary>
     /// <remarks>
     /// Each source scope is discovered once and evaluated against all Fensters sharing that scope in a single
-    /// batch call.
+    /// batch call. A folder mirror's scope is empty, so it shares the desktop's.
     /// </remarks>
     private void RefreshDesktopMatches()
     {
@@ -373,7 +374,6 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
         // list below, which clears stale matches.
         Dictionary<Guid, IReadOnlyList<DesktopItemModel>> assignmentsByFensterId = [];
         foreach (IGrouping<string, FensterViewModel> scopeGroup in Fensters
-            .Where(fenster => fenster.Model.Mode == FensterMode.DesktopGroup)
             .ToList()
             .GroupBy(fenster => GetSourceScopeKey(fenster.Model.SourceScopePath)))
         {
@@ -393,12 +393,9 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
 
         foreach (FensterViewModel fenster in Fensters)
         {
-            if (fenster.Model.Mode == FensterMode.DesktopGroup)
-            {
-                fenster.UpdateDesktopMatches(assignmentsByFensterId.TryGetValue(fenster.Model.Id, out IReadOnlyList<DesktopItemModel>? matches)
-                    ? matches
-                    : Array.Empty<DesktopItemModel>());
-            }
+            fenster.UpdateDesktopMatches(assignmentsByFensterId.TryGetValue(fenster.Model.Id, out IReadOnlyList<DesktopItemModel>? matches)
+                ? matches
+                : Array.Empty<DesktopItemModel>());
         }
     }
 
@@ -656,12 +653,12 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Recreates file-system watchers when the desktop path or settings change.
+    /// Recreates file-system watchers when the desktop path or settings change; folder mirrors
+    /// watch their desktop scope too, so their Move Matches counts follow it.
     /// </summary>
     private void RestartSourceWatchers()
     {
         List<string> sourceRoots = Fensters
-            .Where(fenster => fenster.Model.Mode == FensterMode.DesktopGroup)
             .SelectMany(fenster => GetSourceScopeRoots(fenster.Model.SourceScopePath))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();

@@ -1,0 +1,10 @@
+namespace Fenster.Models;
+
+public enum FensterItemSortMode
+{
+    Name,
+    Size,
+    Newest,
+    TimesOpened,
+    Manual
+}

@@ -1,0 +1,7 @@
+namespace Fenster.Models;
+
+public enum FensterItemType
+{
+    File,
+    Folder
+}

@@ -1,0 +1,7 @@
+namespace Fenster.Models;
+
+public enum FensterMode
+{
+    DesktopGroup,
+    FolderMirror
+}

@@ -1,0 +1,6 @@
+namespace Fenster.Models;
+
+public enum FensterRuleType
+{
+    NameContains
+}
