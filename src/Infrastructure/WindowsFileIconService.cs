@@ -36,9 +36,11 @@ public sealed class WindowsFileIconService : IFileIconService
 
         // With SHGFI_USEFILEATTRIBUTES the shell does not touch the disk and answers from the
         // attributes alone: the generic folder or file icon.
-        return itemType == FensterItemType.Folder
-            ? LoadShellIcon("folder", FileAttributeDirectory, ShgfiIcon | ShgfiLargeIcon | ShgfiUseFileAttributes) ?? EmptyIcon
-            : LoadShellIcon("file", FileAttributeNormal, ShgfiIcon | ShgfiLargeIcon | ShgfiUseFileAttributes) ?? EmptyIcon;
+        bool isFolder = itemType == FensterItemType.Folder;
+        return LoadShellIcon(
+            isFolder ? "folder" : "file",
+            isFolder ? FileAttributeDirectory : FileAttributeNormal,
+            ShgfiIcon | ShgfiLargeIcon | ShgfiUseFileAttributes) ?? EmptyIcon;
     }
 
     private static ImageSource? LoadShellIcon(string path, uint fileAttributes, uint flags)
