@@ -12,7 +12,7 @@ namespace Fenster.ViewModels;
 /// <summary>
 /// View model for one panel: wraps a FensterModel and keeps two sorted display lists, FolderItems
 /// for folder-mirror mode and MatchingDesktopItems for desktop-group mode, built from private
-/// snapshots that hold the unsorted source order.
+/// snapshots that hold the unsorted source order, or after a drag the order shown.
 /// </summary>
 public sealed class FensterViewModel : ObservableObject, IDisposable
 {
@@ -419,6 +419,12 @@ public sealed class FensterViewModel : ObservableObject, IDisposable
         var items = _folderMirrorService.LoadItems(Model.BackingFolderPath);
         _folderItemsSnapshot = [.. items.Select(CreateDisplayItem)];
         ApplySorting();
+        // New items start with folder sizes of 0, so a size sort needs them computed again.
+        if (Model.SortMode == FensterItemSortMode.Size)
+        {
+            _ = WarmSizeMetadataAsync();
+        }
+
         _lastRefreshedAt = DateTimeOffset.Now;
         OnPropertyChanged(nameof(HasFolderItems));
         OnPropertyChanged(nameof(ActiveFensterSummary));
@@ -482,6 +488,10 @@ public sealed class FensterViewModel : ObservableObject, IDisposable
         }
 
         ApplySorting();
+        if (Model.SortMode == FensterItemSortMode.Size)
+        {
+            _ = WarmSizeMetadataAsync();
+        }
 
         OnPropertyChanged(nameof(ActiveFensterSummary));
         OnPropertyChanged(nameof(HasDesktopPreviewItems));
@@ -570,6 +580,9 @@ public sealed class FensterViewModel : ObservableObject, IDisposable
             return false;
         }
 
+        // The drag is made on the order shown, so the snapshots take that order before the move.
+        _folderItemsSnapshot = [.. FolderItems];
+        _desktopItemsSnapshot = [.. MatchingDesktopItems];
         // Folder list is tried first; the desktop list is tried only if that did not move
         // anything, so one drag never reorders both lists.
         var folderChanged = TryMoveItemInList(_folderItemsSnapshot, sourcePath, targetPath);

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text.Json;
 using Fenster.Infrastructure;
 using Fenster.Models;
 using Fenster.Services;
@@ -34,8 +35,8 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
     private readonly Dictionary<string, int> _itemOpenCounts;
 
     /// <summary>
-    /// Holds the pending debounced save; each non-immediate save cancels and replaces it, so only
-    /// the last snapshot in a burst is written.
+    /// Holds the pending debounced save; each save cancels it and a non-immediate one replaces it,
+    /// so only the last snapshot in a burst is written and none overwrites a newer immediate save.
     /// </summary>
     private CancellationTokenSource? _saveCancellationTokenSource;
     private bool _autoHideDesktopIcons;
@@ -590,7 +591,10 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
     {
         return new AppConfigurationModel
         {
-            Fensters = Fensters.Select(fenster => fenster.Model).ToList(),
+            // Copies, so the background save never serializes models the UI thread is changing.
+            Fensters = Fensters
+                .Select(fenster => JsonSerializer.Deserialize<FensterModel>(JsonSerializer.Serialize(fenster.Model))!)
+                .ToList(),
             ItemOpenCounts = new Dictionary<string, int>(_itemOpenCounts, StringComparer.OrdinalIgnoreCase),
             AutoHideDesktopIcons = _autoHideDesktopIcons
         };
@@ -604,6 +608,7 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
         AppConfigurationModel snapshot = CreateConfigurationSnapshot();
         if (immediate)
         {
+            _saveCancellationTokenSource?.Cancel();
             lock (_saveGate)
             {
                 _appConfigurationService.Save(snapshot);
@@ -625,6 +630,7 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
                 await Task.Delay(TimeSpan.FromMilliseconds(175), cancellationToken);
                 lock (_saveGate)
                 {
+                    cancellationToken.ThrowIfCancellationRequested();
                     _appConfigurationService.Save(snapshot);
                 }
             }
