@@ -82,7 +82,7 @@ public partial class FensterSettingsWindow : Window
         {
             // Only parsing matters here; the brush is discarded, and any parse failure, including
             // an empty string, counts as invalid.
-            _ = (Brush?)new BrushConverter().ConvertFromString(value);
+            _ = new BrushConverter().ConvertFromString(value);
             return true;
         }
         catch
